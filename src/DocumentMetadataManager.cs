@@ -47,8 +47,10 @@ public class DocumentMetadataManager
                     foreach (var kvp in loaded)
                     {
                         _documents[kvp.Key] = kvp.Value;
-                        // Rebuild name mapping
-                        var mappingKey = GetMappingKey(kvp.Value.SessionId, kvp.Value.OriginalFileName);
+                        // Rebuild name mapping with SaveMetadata's rule: FileName when set, else
+                        // OriginalFileName
+                        var mappingName = string.IsNullOrEmpty(kvp.Value.FileName) ? kvp.Value.OriginalFileName : kvp.Value.FileName;
+                        var mappingKey = GetMappingKey(kvp.Value.SessionId, mappingName);
                         _nameToIdMapping[mappingKey] = kvp.Key;
                     }
                 }

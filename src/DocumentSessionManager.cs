@@ -42,7 +42,9 @@ public class DocumentSessionManager
     public async Task<string> UploadDocument(string sessionId, string documentName, byte[] content)
     {
         var session = GetOrCreateSession(sessionId);
-        var documentPath = session.GetDocumentPath(documentName);
+        // The file does not exist yet, so its path is laid out as DocumentSession does:
+        // <base>/<sessionId>/documents/<name>.
+        var documentPath = Path.Combine(_baseStoragePath, sessionId, "documents", documentName);
         
         await File.WriteAllBytesAsync(documentPath, content);
         session.RegisterDocument(documentName, documentPath);

@@ -106,11 +106,10 @@ public static class DocxCommentTools
                 {
                     // Insert comment range around specific text
                     targetPara.InsertBefore(new CommentRangeStart() { Id = commentId }, targetRun);
-                    // Both of these calls insert directly after the run, so the reference run
-                    // inserted second ends up ahead of the range end. The final order is start,
-                    // run, reference, end.
-                    targetPara.InsertAfter(new CommentRangeEnd() { Id = commentId }, targetRun);
-                    targetPara.InsertAfter(new Run(commentRef), targetRun);
+                    // The range end goes after the run and the reference run after the range
+                    // end, so the final order is start, run, end, reference.
+                    var rangeEnd = targetPara.InsertAfter(new CommentRangeEnd() { Id = commentId }, targetRun);
+                    targetPara.InsertAfter(new Run(commentRef), rangeEnd);
                 }
                 else
                 {

@@ -76,8 +76,8 @@ public static class DocxReadTools
             // included.
             var paragraphs = body.Elements<Paragraph>().ToList();
             var tables = body.Elements<Table>().ToList();
-            // Paragraph texts are joined with single spaces, so the character count includes one
-            // separator between each pair; two paragraphs "ab" and "c" give 4 characters.
+            // Paragraph texts are joined with single spaces for the word count only; characters
+            // are the sum of the paragraph lengths, so two paragraphs "ab" and "c" give 3.
             var allText = string.Join(" ", paragraphs.Select(p => p.InnerText));
             var words = allText.Split([' ', '\t', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries).Length;
 
@@ -89,7 +89,7 @@ public static class DocxReadTools
                     paragraphs = paragraphs.Count,
                     tables = tables.Count,
                     words,
-                    characters = allText.Length,
+                    characters = paragraphs.Sum(p => p.InnerText.Length),
                     file = Path.GetFileName(filepath),
                     size = new FileInfo(filepath).Length
                 }

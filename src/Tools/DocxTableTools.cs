@@ -21,7 +21,7 @@ public static class DocxTableTools
             // Path validation runs before any file access, so a relative path is rejected without
             // touching the disk.
             var validation = ToolUtils.ValidateAbsolutePath(filepath, "AddTable");
-            if (!validation.success) return validation.error!;
+            if (!validation.IsValid) return validation.ErrorMessage!;
             
             if (!File.Exists(filepath))
                 return ToolUtils.ToJson(new { success = false, error = $"File not found: {filepath}" });
@@ -106,7 +106,7 @@ public static class DocxTableTools
         try
         {
             var validation = ToolUtils.ValidateAbsolutePath(filepath, "AddRow");
-            if (!validation.success) return validation.error!;
+            if (!validation.IsValid) return validation.ErrorMessage!;
             
             if (!File.Exists(filepath))
                 return ToolUtils.ToJson(new { success = false, error = $"File not found: {filepath}" });
@@ -169,7 +169,7 @@ public static class DocxTableTools
         try
         {
             var validation = ToolUtils.ValidateAbsolutePath(filepath, "DeleteRow");
-            if (!validation.success) return validation.error!;
+            if (!validation.IsValid) return validation.ErrorMessage!;
             
             if (!File.Exists(filepath))
                 return ToolUtils.ToJson(new { success = false, error = "File not found: " + filepath });
@@ -211,7 +211,7 @@ public static class DocxTableTools
         try
         {
             var validation = ToolUtils.ValidateAbsolutePath(filepath, "MergeCells");
-            if (!validation.success) return validation.error!;
+            if (!validation.IsValid) return validation.ErrorMessage!;
             
             if (!File.Exists(filepath))
                 return ToolUtils.ToJson(new { success = false, error = "File not found: " + filepath });

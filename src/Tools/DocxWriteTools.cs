@@ -116,10 +116,10 @@ public static class DocxWriteTools
                 {
                     if (replaceAll)
                     {
-                        // Replace changes every occurrence inside this element, but the counter
-                        // goes up once per element. Two hits in one run count as 1.
+                        // Replace changes every occurrence inside this element, and each one
+                        // is counted, so two hits in one run count as 2.
+                        replacements += text.Text.Split(findText).Length - 1;
                         text.Text = text.Text.Replace(findText, replaceText);
-                        replacements++;
                     }
                     else
                     {
