@@ -25,7 +25,7 @@ public static class DocxLayoutTools
         {
             var (valid, json) = ToolUtils.ValidateAbsolutePath(filepath, nameof(InsertPageBreak));
             if (!valid)
-                return json;
+                return json!;
 
             if (!File.Exists(filepath))
                 return ToolUtils.ToJson(new { success = false, error = $"File not found: {filepath}" });
@@ -90,7 +90,7 @@ public static class DocxLayoutTools
         {
             var (valid, json) = ToolUtils.ValidateAbsolutePath(filepath, nameof(SetMargins));
             if (!valid)
-                return json;
+                return json!;
 
             if (!File.Exists(filepath))
                 return ToolUtils.ToJson(new { success = false, error = $"File not found: {filepath}" });
@@ -145,7 +145,7 @@ public static class DocxLayoutTools
         {
             var (valid, json) = ToolUtils.ValidateAbsolutePath(filepath, nameof(SetOrientation));
             if (!valid)
-                return json;
+                return json!;
 
             if (!File.Exists(filepath))
                 return ToolUtils.ToJson(new { success = false, error = $"File not found: {filepath}" });

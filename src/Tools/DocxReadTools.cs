@@ -21,7 +21,7 @@ public static class DocxReadTools
         {
             var (valid, json) = ToolUtils.ValidateAbsolutePath(filepath, nameof(GetParagraphs));
             if (!valid)
-                return json;
+                return json!;
 
             // Diagnostics go to standard error because standard output carries the protocol
             // messages.
@@ -64,7 +64,7 @@ public static class DocxReadTools
         {
             var (valid, json) = ToolUtils.ValidateAbsolutePath(filepath, nameof(GetDocumentStats));
             if (!valid)
-                return json;
+                return json!;
 
             if (!File.Exists(filepath))
                 return ToolUtils.ToJson(new { success = false, error = $"File not found: {filepath}" });

@@ -37,7 +37,7 @@ public static class DocxWriteTools
             // The document is opened for editing, and changes reach the disk only through the Save
             // call at the end. Any exception before that leaves the file unchanged on disk.
             using var doc = WordprocessingDocument.Open(filepath, true);
-            var body = doc.MainDocumentPart!.Document!.Body;
+            var body = doc.MainDocumentPart!.Document!.Body!;
 
             var paragraph = new Paragraph(
                 new Run(new DocumentFormat.OpenXml.Wordprocessing.Text(text))
