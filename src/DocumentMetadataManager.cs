@@ -48,7 +48,7 @@ public class DocumentMetadataManager
                     {
                         _documents[kvp.Key] = kvp.Value;
                         // Rebuild name mapping with SaveMetadata's rule: FileName when set, else
-                        // OriginalFileName
+                        // OriginalFileName.
                         var mappingName = string.IsNullOrEmpty(kvp.Value.FileName) ? kvp.Value.OriginalFileName : kvp.Value.FileName;
                         var mappingKey = GetMappingKey(kvp.Value.SessionId, mappingName);
                         _nameToIdMapping[mappingKey] = kvp.Key;

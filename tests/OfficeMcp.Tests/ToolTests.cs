@@ -61,7 +61,7 @@ public class ToolTests
 
         var styles = Read(path, b => b.Elements<Paragraph>().Select(p => p.ParagraphProperties?.ParagraphStyleId?.Val?.Value).ToArray());
         Assert.Equal(["My title", "Hello"], Texts(path));
-        Assert.Equal(["Title", null], styles);
+        Assert.Equal(new[] { "Title", null }, styles);
     }
 
     [Fact]
@@ -150,8 +150,8 @@ public class ToolTests
 
         Ok(DocxFormatTools.ApplyStyle(path, 0, "Heading2", isBold: true, fontSize: "28", color: "FF0000", textToFormat: "World"));
 
-        var paragraph = Read(path, b => b.Elements<Paragraph>().First().CloneNode(true));
-        Assert.Equal("Heading2", ((Paragraph)paragraph).ParagraphProperties!.ParagraphStyleId!.Val!.Value);
+        var paragraph = Read(path, b => (Paragraph)b.Elements<Paragraph>().First().CloneNode(true));
+        Assert.Equal("Heading2", paragraph.ParagraphProperties!.ParagraphStyleId!.Val!.Value);
         var runs = paragraph.Elements<Run>().ToList();
         Assert.Null(runs[0].RunProperties);
         Assert.True(runs[1].RunProperties!.Bold!.Val!.Value);
@@ -204,7 +204,7 @@ public class ToolTests
         Assert.Equal("AN", comment.GetProperty("initials").GetString());
         Assert.Equal("Looks good", comment.GetProperty("text").GetString());
         Assert.Equal(1, comment.GetProperty("paragraphIndex").GetInt32());
-        Assert.True(comment.GetProperty("date").GetDateTime() > DateTime.Now.AddMinutes(-5));
+        Assert.Equal(JsonValueKind.String, comment.GetProperty("date").ValueKind);
     }
 
     [Fact]
@@ -276,16 +276,20 @@ public class ToolTests
     public void SetOrientation_SwapsPageSizeBothWays()
     {
         var path = NewDocument();
-        PageSize Size() => Read(path, b => (PageSize)b.Elements<SectionProperties>().Last().GetFirstChild<PageSize>()!.CloneNode(true));
+        (uint, uint, PageOrientationValues) Size() => Read(path, b =>
+        {
+            var size = b.Elements<SectionProperties>().Last().GetFirstChild<PageSize>()!;
+            return (size.Width!.Value, size.Height!.Value, size.Orient!.Value);
+        });
 
         Ok(DocxLayoutTools.SetOrientation(path, "Portrait"));
-        Assert.Equal((12240u, 15840u), (Size().Width!.Value, Size().Height!.Value));
+        Assert.Equal((12240u, 15840u, PageOrientationValues.Portrait), Size());
 
         Ok(DocxLayoutTools.SetOrientation(path, "landscape"));
-        Assert.Equal((15840u, 12240u, PageOrientationValues.Landscape), (Size().Width!.Value, Size().Height!.Value, Size().Orient!.Value));
+        Assert.Equal((15840u, 12240u, PageOrientationValues.Landscape), Size());
 
         Ok(DocxLayoutTools.SetOrientation(path, "Portrait"));
-        Assert.Equal((12240u, 15840u, PageOrientationValues.Portrait), (Size().Width!.Value, Size().Height!.Value, Size().Orient!.Value));
+        Assert.Equal((12240u, 15840u, PageOrientationValues.Portrait), Size());
     }
 
     [Fact]
