@@ -43,10 +43,10 @@ public class ToolTests
     private static string[] Texts(string path) =>
         Read(path, b => b.Elements<Paragraph>().Select(p => p.InnerText).ToArray());
 
-    private string NewTableDocument(string json = "[[\"a\",\"b\",\"c\"],[\"d\",\"e\",\"f\"]]")
+    private string NewTableDocument()
     {
         var path = NewDocument();
-        Ok(DocxTableTools.AddTable(path, json));
+        Ok(DocxTableTools.AddTable(path, "[[\"a\",\"b\",\"c\"],[\"d\",\"e\",\"f\"]]"));
         return path;
     }
 
