@@ -11,6 +11,7 @@ public class DocumentMetadataManager
     private readonly string _metadataPath;
     private readonly Dictionary<string, DocumentMetadata> _documents = new();
     private readonly Dictionary<string, string> _nameToIdMapping = new(); // fileName+sessionId -> documentId
+    private bool _loadFailed; // documents.json exists but could not be read, so it is not overwritten
     private static readonly JsonSerializerOptions _jsonOptions = new()
     {
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
@@ -57,9 +58,10 @@ public class DocumentMetadataManager
             }
             catch (Exception ex)
             {
-                // An unreadable or invalid file leaves the manager empty; the error is only
-                // printed.
+                // An unreadable or invalid file leaves the manager empty and is kept as it is: later
+                // changes stay in memory only.
                 Console.WriteLine($"Error loading document metadata: {ex.Message}");
+                _loadFailed = true;
             }
         }
     }
@@ -69,6 +71,7 @@ public class DocumentMetadataManager
     /// </summary>
     private void SaveMetadata()
     {
+        if (_loadFailed) return;
         try
         {
             var json = JsonSerializer.Serialize(_documents, _jsonOptions);
@@ -152,9 +155,10 @@ public class DocumentMetadataManager
         {
             _documents.Remove(documentId);
 
-            // Remove name mapping
+            // Remove name mapping, unless the name now leads to a newer document
             var mappingKey = GetMappingKey(metadata.SessionId, metadata.OriginalFileName);
-            _nameToIdMapping.Remove(mappingKey);
+            if (_nameToIdMapping.GetValueOrDefault(mappingKey) == documentId)
+                _nameToIdMapping.Remove(mappingKey);
 
             SaveMetadata();
             return true;

@@ -44,7 +44,7 @@ public class DocumentSessionManager
         var session = GetOrCreateSession(sessionId);
         // The file does not exist yet, so its path is laid out as DocumentSession does:
         // <base>/<sessionId>/documents/<name>.
-        var documentPath = Path.Combine(_baseStoragePath, sessionId, "documents", documentName);
+        var documentPath = DocumentSession.PathInside(Path.Combine(_baseStoragePath, sessionId, "documents"), documentName);
         
         await File.WriteAllBytesAsync(documentPath, content);
         session.RegisterDocument(documentName, documentPath);
@@ -106,8 +106,9 @@ public class DocumentSession
     public DocumentSession(string sessionId, string baseStoragePath)
     {
         SessionId = sessionId;
-        // Layout is <base>/<sessionId>/documents, with sessionId used as a path segment as given.
-        _sessionPath = Path.Combine(baseStoragePath, sessionId, "documents");
+        // Layout is <base>/<sessionId>/documents, with sessionId used as a path segment as given;
+        // one that leads out of the base folder is refused.
+        _sessionPath = PathInside(baseStoragePath, Path.Combine(sessionId, "documents"));
         
         // Ensure session directory exists
         Directory.CreateDirectory(_sessionPath);
@@ -141,7 +142,7 @@ public class DocumentSession
         }
         
         // Check if document exists in session directory
-        var potentialPath = Path.Combine(_sessionPath, documentName);
+        var potentialPath = PathInside(_sessionPath, documentName);
         if (File.Exists(potentialPath))
         {
             // A file found on disk is registered as not shared, so Cleanup will delete it.
@@ -150,6 +151,19 @@ public class DocumentSession
         }
         
         throw new FileNotFoundException($"Document not found in session: {documentName}");
+    }
+
+    /// <summary>
+    /// Combines folder and name, refusing a name such as "../x.docx" or an absolute path whose
+    /// result is not below the folder.
+    /// </summary>
+    internal static string PathInside(string folder, string name)
+    {
+        var path = Path.Combine(folder, name);
+        var root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        if (!Path.GetFullPath(path).StartsWith(root, StringComparison.Ordinal))
+            throw new ArgumentException($"Path leaves its folder: {name}", nameof(name));
+        return path;
     }
 
     public IEnumerable<string> GetDocumentNames()

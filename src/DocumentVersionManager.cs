@@ -32,6 +32,7 @@ public class DocumentVersionManager
     private readonly string _versionsPath;
     private readonly string _metadataPath;
     private readonly Dictionary<string, List<DocumentVersion>> _versions = new();
+    private bool _loadFailed; // metadata.json exists but could not be read, so it is not overwritten
     private static readonly JsonSerializerOptions _jsonOptions = new()
     {
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
@@ -77,13 +78,16 @@ public class DocumentVersionManager
             }
             catch (Exception ex)
             {
+                // The unreadable file is kept as it is: later changes stay in memory only.
                 Console.WriteLine($"Error loading version metadata: {ex.Message}");
+                _loadFailed = true;
             }
         }
     }
 
     private void SaveMetadata()
     {
+        if (_loadFailed) return;
         try
         {
             var json = JsonSerializer.Serialize(_versions, _jsonOptions);

@@ -104,12 +104,13 @@ public static class DocxCommentTools
 
                 if (targetRun != null)
                 {
-                    // Insert comment range around specific text
-                    targetPara.InsertBefore(new CommentRangeStart() { Id = commentId }, targetRun);
+                    // Insert comment range around specific text, beside the run in whatever holds
+                    // it, such as a hyperlink.
+                    targetRun.InsertBeforeSelf(new CommentRangeStart() { Id = commentId });
                     // The range end goes after the run and the reference run after the range
                     // end, so the final order is start, run, end, reference.
-                    var rangeEnd = targetPara.InsertAfter(new CommentRangeEnd() { Id = commentId }, targetRun);
-                    targetPara.InsertAfter(new Run(commentRef), rangeEnd);
+                    var rangeEnd = targetRun.InsertAfterSelf(new CommentRangeEnd() { Id = commentId });
+                    rangeEnd.InsertAfterSelf(new Run(commentRef));
                 }
                 else
                 {

@@ -42,10 +42,11 @@ public static class DocxLayoutTools
             );
 
             // Only -1 means end; other negative positions reach the list index and throw, which
-            // the catch reports as a failure.
+            // the catch reports as a failure. The end is before the body's final section
+            // properties, which must stay its last child.
             if (position == -1)
             {
-                body.AppendChild(breakPara);
+                body.InsertBefore(breakPara, body.GetFirstChild<SectionProperties>());
             }
             else
             {
@@ -59,7 +60,7 @@ public static class DocxLayoutTools
                 }
                 else
                 {
-                    body.AppendChild(breakPara);
+                    body.InsertBefore(breakPara, body.GetFirstChild<SectionProperties>());
                 }
             }
 

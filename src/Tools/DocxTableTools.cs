@@ -68,13 +68,13 @@ public static class DocxTableTools
                 table.AppendChild(tableRow);
             }
 
-            // -1 appends after the last body element, which can follow a final section properties
-            // element; any other value counts top-level body elements of every kind (paragraphs,
-            // tables and the rest), not tables. Negative values other than -1 throw when indexing
-            // and come back as an error result.
+            // -1 appends before the final section properties, which stay the last body element;
+            // any other value counts top-level body elements of every kind (paragraphs, tables and
+            // the rest), not tables. Negative values other than -1 throw when indexing and come
+            // back as an error result.
             if (position == -1)
             {
-                body.AppendChild(table);
+                body.InsertBefore(table, body.GetFirstChild<SectionProperties>());
             }
             else
             {
@@ -82,7 +82,7 @@ public static class DocxTableTools
                 if (position < elements.Count)
                     body.InsertBefore(table, elements[position]);
                 else
-                    body.AppendChild(table);
+                    body.InsertBefore(table, body.GetFirstChild<SectionProperties>());
             }
 
             doc.Save();

@@ -53,10 +53,11 @@ public static class DocxWriteTools
 
             // Positions count only paragraphs that are direct children of the body. Paragraphs
             // inside tables are not counted. Any position at or past the count appends, so 5 on a
-            // three-paragraph body adds a fourth paragraph at the end.
+            // three-paragraph body adds a fourth paragraph at the end, before the final section
+            // properties.
             if (position == -1 || position >= body.Elements<Paragraph>().Count())
             {
-                body.AppendChild(paragraph);
+                body.InsertBefore(paragraph, body.GetFirstChild<SectionProperties>());
             }
             else
             {
@@ -287,7 +288,9 @@ public static class DocxWriteTools
                     },
                     new DocumentFormat.OpenXml.Drawing.Wordprocessing.DocProperties
                     {
-                        Id = 1U,
+                        // Drawing ids must differ across the document, so the new one follows the
+                        // largest already there.
+                        Id = body.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.DocProperties>().Select(d => d.Id?.Value ?? 0U).DefaultIfEmpty(0U).Max() + 1U,
                         Name = "Picture 1"
                     },
                     new DocumentFormat.OpenXml.Drawing.Wordprocessing.NonVisualGraphicFrameDrawingProperties(
@@ -340,10 +343,11 @@ public static class DocxWriteTools
             var paragraph = new Paragraph(new Run(drawing));
 
             // Only -1 means the end here. Other positions work as in InsertParagraph, counting
-            // direct body paragraphs and appending when past the count.
+            // direct body paragraphs and appending, before the final section properties, when
+            // past the count.
             if (position == -1)
             {
-                body.AppendChild(paragraph);
+                body.InsertBefore(paragraph, body.GetFirstChild<SectionProperties>());
             }
             else
             {
@@ -354,7 +358,7 @@ public static class DocxWriteTools
                 }
                 else
                 {
-                    body.AppendChild(paragraph);
+                    body.InsertBefore(paragraph, body.GetFirstChild<SectionProperties>());
                 }
             }
 

@@ -33,6 +33,23 @@ public class StorageTests
     }
 
     [Fact]
+    public async Task Sessions_NamesLeadingOutOfTheirFolder_AreRefused()
+    {
+        var manager = new DocumentSessionManager(Path.Combine(_dir, "base"));
+        var outside = Path.Combine(_dir, "outside.docx");
+        File.WriteAllText(outside, "keep");
+
+        await Assert.ThrowsAsync<ArgumentException>(() => manager.UploadDocument("s1", "../../escape.docx", [1]));
+        Assert.False(File.Exists(Path.Combine(_dir, "base", "escape.docx")));
+        Assert.Throws<ArgumentException>(() => manager.GetDocumentPath("s1", outside));
+        Assert.Throws<ArgumentException>(() => manager.GetOrCreateSession("../s2"));
+        Assert.False(Directory.Exists(Path.Combine(_dir, "s2")));
+
+        manager.GetOrCreateSession("s1").Cleanup();
+        Assert.True(File.Exists(outside));
+    }
+
+    [Fact]
     public void Versions_SaveListRestoreReloadAndPrune()
     {
         var document = Path.Combine(_dir, "report.docx");
@@ -81,6 +98,29 @@ public class StorageTests
         Assert.True(reloaded.DeleteDocument(created.DocumentId));
         Assert.Null(reloaded.GetDocumentById(created.DocumentId));
         Assert.Null(new DocumentMetadataManager(_dir).GetDocumentById(created.DocumentId));
+
+        var older = reloaded.CreateDocument("same.docx", "s1");
+        var newer = reloaded.CreateDocument("same.docx", "s1");
+        Assert.True(reloaded.DeleteDocument(older.DocumentId));
+        Assert.Same(newer, reloaded.GetDocumentByName("same.docx", "s1"));
+    }
+
+    [Fact]
+    public void UnreadableHistoryAndRecords_AreNotOverwritten()
+    {
+        var document = Path.Combine(_dir, "report.docx");
+        File.WriteAllText(document, "original");
+        var files = new[] { Path.Combine(_dir, "versions", "metadata.json"), Path.Combine(_dir, "metadata", "documents.json") };
+        foreach (var file in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, "{\"cut off");
+        }
+
+        new DocumentVersionManager(_dir).SaveVersion(document, "office_ReplaceText", new());
+        new DocumentMetadataManager(_dir).CreateDocument("a.docx", "s1");
+
+        Assert.All(files, file => Assert.Equal("{\"cut off", File.ReadAllText(file)));
     }
 
     [Fact]

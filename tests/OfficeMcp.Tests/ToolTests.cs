@@ -159,12 +159,18 @@ public class ToolTests
         Assert.Equal("FF0000", runs[1].RunProperties!.Color!.Val!.Value);
     }
 
+    private string NewImage()
+    {
+        var image = Path.Combine(_dir, "pixel.png");
+        File.WriteAllBytes(image, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+        return image;
+    }
+
     [Fact]
     public void InsertImage_AddsImagePartAndInlineDrawing()
     {
         var path = NewDocument();
-        var image = Path.Combine(_dir, "pixel.png");
-        File.WriteAllBytes(image, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+        var image = NewImage();
 
         Ok(DocxWriteTools.InsertImage(path, image, position: 0));
 
@@ -175,6 +181,19 @@ public class ToolTests
         var blip = first.Descendants<DocumentFormat.OpenXml.Drawing.Blip>().Single();
         Assert.Equal(doc.MainDocumentPart.GetIdOfPart(part), blip.Embed!.Value);
         Assert.Single(first.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.Inline>());
+    }
+
+    [Fact]
+    public void InsertImage_Twice_GivesEachDrawingItsOwnId()
+    {
+        var path = NewDocument();
+        var image = NewImage();
+
+        Ok(DocxWriteTools.InsertImage(path, image));
+        Ok(DocxWriteTools.InsertImage(path, image));
+
+        var ids = Read(path, b => b.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.DocProperties>().Select(d => d.Id!.Value).ToArray());
+        Assert.Equal([1u, 2u], ids);
     }
 
     [Fact]
@@ -189,6 +208,22 @@ public class ToolTests
             .Select(e => e is Run r && r.GetFirstChild<CommentReference>() != null ? "reference" : e.GetType().Name).ToArray());
         Assert.Equal(["CommentRangeStart", "Run", "CommentRangeEnd", "reference"], order);
         Assert.Equal("1", commentId);
+    }
+
+    [Fact]
+    public void AddComment_OnTextInHyperlink_MarksTheRunWhereItStands()
+    {
+        var path = NewDocument();
+        using (var doc = WordprocessingDocument.Open(path, true))
+        {
+            doc.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().ElementAt(1).AppendChild(new Hyperlink(new Run(new Text("link"))) { Anchor = "a" });
+        }
+
+        Ok(DocxCommentTools.AddComment(path, "Check this", 1, textToComment: "link"));
+
+        var order = Read(path, b => b.Descendants<Hyperlink>().Single().ChildElements
+            .Select(e => e is Run r && r.GetFirstChild<CommentReference>() != null ? "reference" : e.GetType().Name).ToArray());
+        Assert.Equal(["CommentRangeStart", "Run", "CommentRangeEnd", "reference"], order);
     }
 
     [Fact]
@@ -259,6 +294,23 @@ public class ToolTests
         var breakType = Read(path, b => b.Elements<Paragraph>().ElementAt(1).Descendants<Break>().Single().Type!.Value);
         Assert.Equal(BreakValues.Page, breakType);
         Assert.Equal(["T", "", "Hello"], Texts(path));
+    }
+
+    [Fact]
+    public void EndPositions_StayBeforeTheFinalSectionProperties()
+    {
+        var path = NewDocument();
+        Ok(DocxLayoutTools.SetMargins(path, top: 1440));
+
+        Ok(DocxLayoutTools.InsertPageBreak(path));
+        Ok(DocxLayoutTools.InsertPageBreak(path, 9));
+        Ok(DocxTableTools.AddTable(path, "[[\"x\"]]"));
+        Ok(DocxTableTools.AddTable(path, "[[\"y\"]]", 99));
+        Ok(DocxWriteTools.InsertParagraph(path, "end"));
+        Ok(DocxWriteTools.InsertImage(path, NewImage()));
+
+        var kinds = Read(path, b => b.ChildElements.Select(e => e.LocalName).ToArray());
+        Assert.Equal(["p", "p", "p", "p", "tbl", "tbl", "p", "p", "sectPr"], kinds);
     }
 
     [Fact]
