@@ -20,7 +20,7 @@ public static class DocxTableTools
         {
             // Path validation runs before any file access, so a relative path is rejected without
             // touching the disk.
-            var validation = ToolUtils.ValidateAbsolutePath(filepath, "AddTable");
+            var validation = ToolUtils.ValidateAbsolutePath(filepath, nameof(AddTable));
             if (!validation.IsValid) return validation.ErrorMessage!;
             
             if (!File.Exists(filepath))
@@ -105,7 +105,7 @@ public static class DocxTableTools
     {
         try
         {
-            var validation = ToolUtils.ValidateAbsolutePath(filepath, "AddRow");
+            var validation = ToolUtils.ValidateAbsolutePath(filepath, nameof(AddRow));
             if (!validation.IsValid) return validation.ErrorMessage!;
             
             if (!File.Exists(filepath))
@@ -168,7 +168,7 @@ public static class DocxTableTools
     {
         try
         {
-            var validation = ToolUtils.ValidateAbsolutePath(filepath, "DeleteRow");
+            var validation = ToolUtils.ValidateAbsolutePath(filepath, nameof(DeleteRow));
             if (!validation.IsValid) return validation.ErrorMessage!;
             
             if (!File.Exists(filepath))
@@ -210,7 +210,7 @@ public static class DocxTableTools
     {
         try
         {
-            var validation = ToolUtils.ValidateAbsolutePath(filepath, "MergeCells");
+            var validation = ToolUtils.ValidateAbsolutePath(filepath, nameof(MergeCells));
             if (!validation.IsValid) return validation.ErrorMessage!;
             
             if (!File.Exists(filepath))

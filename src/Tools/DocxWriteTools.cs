@@ -26,7 +26,7 @@ public static class DocxWriteTools
         {
             // Path validation runs before any file access, so a relative name is refused before
             // anything is opened or created.
-            var (isValid, errorMsg) = ToolUtils.ValidateAbsolutePath(filepath, "InsertParagraph");
+            var (isValid, errorMsg) = ToolUtils.ValidateAbsolutePath(filepath, nameof(InsertParagraph));
             if (!isValid) return errorMsg!;
 
             if (!File.Exists(filepath))
@@ -97,7 +97,7 @@ public static class DocxWriteTools
     {
         try
         {
-            var (isValid, errorMsg) = ToolUtils.ValidateAbsolutePath(filepath, "ReplaceText");
+            var (isValid, errorMsg) = ToolUtils.ValidateAbsolutePath(filepath, nameof(ReplaceText));
             if (!isValid) return errorMsg!;
 
             if (!File.Exists(filepath))
@@ -158,7 +158,7 @@ public static class DocxWriteTools
     {
         try
         {
-            var (isValid, errorMsg) = ToolUtils.ValidateAbsolutePath(filepath, "CreateDocument");
+            var (isValid, errorMsg) = ToolUtils.ValidateAbsolutePath(filepath, nameof(CreateDocument));
             if (!isValid) return errorMsg!;
 
             // GetDirectoryName returns null or empty when the path has no directory part. The
@@ -214,7 +214,7 @@ public static class DocxWriteTools
     {
         try
         {
-            var (isValid, errorMsg) = ToolUtils.ValidateAbsolutePath(filepath, "InsertImage");
+            var (isValid, errorMsg) = ToolUtils.ValidateAbsolutePath(filepath, nameof(InsertImage));
             if (!isValid) return errorMsg!;
 
             if (!File.Exists(filepath))
@@ -379,7 +379,7 @@ public static class DocxWriteTools
     {
         try
         {
-            var (isValid, errorMsg) = ToolUtils.ValidateAbsolutePath(filepath, "DeleteParagraph");
+            var (isValid, errorMsg) = ToolUtils.ValidateAbsolutePath(filepath, nameof(DeleteParagraph));
             if (!isValid) return errorMsg!;
 
             if (!File.Exists(filepath))
