@@ -40,7 +40,7 @@ public static class DocxWriteTools
             var body = doc.MainDocumentPart!.Document!.Body!;
 
             var paragraph = new Paragraph(
-                new Run(new DocumentFormat.OpenXml.Wordprocessing.Text(text))
+                new Run(new Text(text))
             );
 
             // A "Normal" paragraph gets no properties element, so it takes the document's default
@@ -111,7 +111,7 @@ public static class DocxWriteTools
 
             // Matching is done inside each Text element on its own. A phrase that Word has split
             // across several runs will not match.
-            foreach (var text in body!.Descendants<DocumentFormat.OpenXml.Wordprocessing.Text>())
+            foreach (var text in body!.Descendants<Text>())
             {
                 if (text.Text.Contains(findText))
                 {
@@ -171,11 +171,11 @@ public static class DocxWriteTools
 
             // Create opens the path with file-create semantics, so an existing file at this path
             // is overwritten.
-            using var doc = WordprocessingDocument.Create(filepath, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
+            using var doc = WordprocessingDocument.Create(filepath, WordprocessingDocumentType.Document);
             var mainPart = doc.AddMainDocumentPart();
             // A new package has no document part content. The Document and Body must be built by
             // hand before paragraphs can be appended.
-            mainPart.Document = new DocumentFormat.OpenXml.Wordprocessing.Document();
+            mainPart.Document = new Document();
             var body = mainPart.Document.AppendChild(new Body());
 
             // The title paragraph is added first so it comes before the content. It uses the
@@ -183,14 +183,14 @@ public static class DocxWriteTools
             if (!string.IsNullOrEmpty(title))
             {
                 var titleParagraph = new Paragraph(
-                    new Run(new DocumentFormat.OpenXml.Wordprocessing.Text(title))
+                    new Run(new Text(title))
                 );
                 titleParagraph.ParagraphProperties = new ParagraphProperties(new ParagraphStyleId { Val = "Title" });
                 body.AppendChild(titleParagraph);
             }
 
             var contentParagraph = new Paragraph(
-                new Run(new DocumentFormat.OpenXml.Wordprocessing.Text(content))
+                new Run(new Text(content))
             );
             body.AppendChild(contentParagraph);
 
